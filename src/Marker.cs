@@ -1,0 +1,54 @@
+/*
+ * Defines the icon a marker shows and the state it is in.
+ */
+using UnityEngine;
+
+namespace ScoutsMap;
+
+internal enum MarkerIcon
+{
+    Treasure,
+    Hermit,
+    Reward,
+    Road,
+    City,
+    Water,
+    Shop,
+    Quest,
+    Spell,
+    Capture,
+    Relic,
+    Item,
+    Recruit,
+    Hero,
+    Pirate,
+    Wonder,
+    Witch,
+    Hospital,
+    Trade,
+    Apple,
+    Rare,
+    Cage,
+    Salvage,
+    Provoke,
+    Restore,
+    TradingPost,
+    Site
+}
+
+/// <summary>
+/// Hidden is the zero value, so an unset MarkerState defaults to Hidden.
+/// </summary>
+internal enum MarkerState
+{
+    Hidden,
+    Available,
+    Setup,
+    DayOne,
+    Night,
+    Glory,
+    Level,
+    Stars,
+    Cost,
+    Restricted,
+}
