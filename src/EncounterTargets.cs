@@ -112,6 +112,12 @@ internal static class EncounterTargets
     }
 
     /// <summary>
+    /// Only a quest whose reward is the race's star resource has a star reward.
+    /// </summary>
+    internal static bool HasStarReward(ClickableSprite target) => target is BuildingQuest quest
+        && quest.GetReward() != null && quest.GetReward() == RaceManager.Instance.GetResourceData(ResourceType.star);
+
+    /// <summary>
     /// Quests count only while unfinished and with a task that reports done. Boards count when any
     /// one of their three tracks is finished.
     /// </summary>

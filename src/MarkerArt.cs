@@ -139,6 +139,11 @@ internal sealed class MarkerArt : System.IDisposable
 	};
 
 	/// <summary>
+	/// The icon's own colours while available, otherwise the shared grey set.
+	/// </summary>
+	internal Sprite Symbol(MarkerIcon icon, bool available) => symbols[(int)icon, available ? 0 : 1];
+
+	/// <summary>
 	/// widths needs at least 16 entries, each from 0 to 16. Row y uses widths[y / 2] with inset 16
 	/// - width. A width of 12 fills x 4..27 (24 pixels), 16 fills the whole row, and 4 fills only x
 	/// 12..19.

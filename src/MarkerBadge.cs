@@ -18,13 +18,14 @@ internal sealed class MarkerBadge : MonoBehaviour, IPointerDownHandler, IPointer
 	private MarkerArt art;
 	private Sprite entitySprite;
 	private Color32 accent;
-	private bool hasHover, pressed;
+	private bool hasHover, pressed, starIcon;
 	private Image arrow;
 	private Image padlock;
 	private Plugin owner;
 	internal RectTransform Rect { get; private set; }
 	internal MarkerTarget Target { get; private set; }
 	internal MarkerState State { get; private set; }
+	internal bool IsEdge { get; private set; }
 
 	internal static MarkerBadge Create(Plugin owner, Transform parent, MarkerTarget target, MarkerArt art)
 	{
@@ -67,24 +68,29 @@ internal sealed class MarkerBadge : MonoBehaviour, IPointerDownHandler, IPointer
 		return image;
 	}
 
-	internal void Show(MarkerState state, Vector2 position, Vector2 bearing)
+	internal void Show(MarkerState state, Vector2 position, Vector2 bearing, bool useStarIcon, bool isEdge, float sizeMultiplier)
 	{
-		// Colours and sprites change only when the state changes. Position and bearing update on
-		// every call.
-		if(State != state)
+		IsEdge = isEdge;
+		// Colours and sprites change only when the state or the star choice changes. Position,
+		// bearing and size update on every call.
+		if(State != state || starIcon != useStarIcon)
 		{
 			State = state;
+			starIcon = useStarIcon;
 			var available = state == MarkerState.Available;
 			// Dropping the press when the marker becomes unavailable keeps the edge from staying
 			// lit.
 			if(!available) pressed = false;
 			plate.color = available ? Color.white : DisabledPlate;
 			symbol.color = available ? Color.white : DisabledSymbol;
-			symbol.sprite = entitySprite != null ? entitySprite : art.Symbol(Target.Icon, available);
+			symbol.sprite = useStarIcon ? RaceManager.Instance.GetResourceData(ResourceType.star)?.icon
+				: entitySprite != null ? entitySprite : art.Symbol(Target.Icon, available);
 			RefreshOutline();
 			padlock.gameObject.SetActive(!available);
 		}
 		Rect.anchoredPosition = position;
+		// Scales the plate, its children and so its click area together.
+		Rect.localScale = Vector3.one * sizeMultiplier;
 		// For bearing (3,4) → (0.6,0.8), the arrow sits at (6.9,9.2) rotated about 53°, and the
 		// symbol shifts to (-1.2,-1.6), away from the arrow. A zero bearing leaves both centred.
 		bearing.Normalize();
@@ -110,10 +116,11 @@ internal sealed class MarkerBadge : MonoBehaviour, IPointerDownHandler, IPointer
 	}
 
 	/// <summary>
-	/// No hits while a gamepad is in use, so mouse hover and clicks are ignored then.
+	/// No hits while a gamepad is in use, so mouse hover and clicks are ignored then, nor over the
+	/// game's indicators or the calendar shortcut, so those clicks go through to the game.
 	/// </summary>
 	public bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera)
-		=> GamepadManager.Instance == null || !GamepadManager.Instance.IsGamepadInUse();
+		=> (GamepadManager.Instance == null || !GamepadManager.Instance.IsGamepadInUse()) && !owner.ReservedAreaAt(screenPoint);
 
 	public void OnPointerDown(PointerEventData eventData)
 	{
@@ -132,8 +139,8 @@ internal sealed class MarkerBadge : MonoBehaviour, IPointerDownHandler, IPointer
 	public void OnPointerClick(PointerEventData eventData)
 	{
 		if(eventData.button != PointerEventData.InputButton.Left || !IsRaycastLocationValid(eventData.position, eventData.pressEventCamera)) return;
-		// Focus does not check State, so unavailable markers can still be focused.
-		eventData.Use(); owner.Focus(Target);
+		// Focus reads the state again, so only an Available target moves the camera.
+		eventData.Use(); owner.Focus(this);
 	}
 
 	public void OnPointerEnter(PointerEventData eventData)

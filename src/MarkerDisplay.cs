@@ -52,9 +52,9 @@ internal sealed class MarkerDisplay
     }
 
     /// <summary>
-    /// Off is always hidden; with HideUnavailable on, only Available passes, so any other state is
+    /// Hidden never passes; with HideUnavailable on, only Available passes, so any other state is
     /// hidden as well.
     /// </summary>
-    internal bool ShowsState(MarkerState state) => state != MarkerState.Off
+    internal bool ShowsState(MarkerState state) => state != MarkerState.Hidden
         && (!hideUnavailable.Value || state == MarkerState.Available);
 }

@@ -212,7 +212,7 @@ internal sealed class MarkerTarget
             MarkerIcon.Treasure or MarkerIcon.Hermit or MarkerIcon.Reward => MarkerState.Available,
             MarkerIcon.Shop => Clickable is BuildingGuildOld && Clickable is not BuildingBlackMarket &&
                 UnitManager.Instance.GetCurrentHungryUnitsAmount() == 16 ? MarkerState.Restricted : MarkerState.Available,
-            MarkerIcon.TradingPost or MarkerIcon.BuildingSpot or MarkerIcon.Repairable => WorldSites.Read(Clickable, interaction),
+            MarkerIcon.TradingPost or MarkerIcon.Restore or MarkerIcon.Site => WorldSites.Read(Clickable, interaction),
             _ => EncounterTargets.Read(Clickable)
         };
     }
@@ -276,8 +276,8 @@ internal sealed class MarkerTarget
                 };
                 break;
             case MarkerIcon.TradingPost:
-            case MarkerIcon.BuildingSpot:
-            case MarkerIcon.Repairable:
+            case MarkerIcon.Restore:
+            case MarkerIcon.Site:
                 // These kinds build their whole tooltip elsewhere, with no shared detail text.
                 return WorldSites.Describe(Clickable, state);
             default:

@@ -17,7 +17,6 @@ using SuperFantasyKingdom.Clickable;
 using SuperFantasyKingdom.UI;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;

@@ -9,12 +9,6 @@ using UnityEngine;
 using UnityEngine.Localization;
 namespace ScoutsMap
 {
-    internal enum MarkerGroup
-    {
-        Expansions, Shops, Trades, OpenQuests, QuestTurnIns, Restoration, Services,
-        Treasure, Encounters, Monsters, Recruiting, Magic, Rewards, RareFinds, UnitCages
-    }
-
     internal static class WorldSites
     {
         static readonly AccessTools.FieldRef<BuildingSpotWorld, ResourceType> PlotResource =
@@ -79,6 +73,41 @@ namespace ScoutsMap
         /// </summary>
         static AccessTools.FieldRef<T, F> Field<T, F>(string name) => AccessTools.FieldRefAccess<T, F>(name);
 
+        /// <summary>
+        /// Takes the types that EncounterTargets.ForSite passes on: the kinds of the Restoration
+        /// group restore, the other sites that Describe titles are services. Null means the target
+        /// gets no site marker.
+        /// </summary>
+        internal static MarkerIcon? ForSite(ClickableSprite target)
+        {
+            switch (target)
+            {
+                case BuildingTradingPost _: return MarkerIcon.TradingPost;
+                case BuildingSpotWorld _:
+                case RepairableBuilding _:
+                case RaceUnlockablePlaceholder _:
+                case BuildingWorldStartingResource _:
+                case BuildingWorldCamp _: return MarkerIcon.Restore;
+                case BuildingWorldGuest _:
+                case BuildingExperience _:
+                case BuildingEye _:
+                case BuildingMonsterHunter _:
+                case BuildingTrainingGrounds _:
+                case BuildingWizardTower _:
+                case BuildingWorldMonsterBell _:
+                case BuildingWorldTrapper _:
+                case BuildingSuperPortal _:
+                case BuildingUnit _:
+                case BuildingCloudColor _: return MarkerIcon.Site;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A unit building counts as an upgrade once its unit is bought, after the first hire.
+        /// </summary>
+        internal static bool IsUnitBuildingUpgrade(ClickableSprite target) => target is BuildingUnit unit && UnitBought(unit);
+
         internal static UIBuildingWorldOverlay TradingOverlay(BuildingTradingPost post)
         {
             // Inactive children are included, so an overlay that is currently hidden is still
@@ -138,7 +167,7 @@ namespace ScoutsMap
             var cost = Cost(target);
             // A cost of type None counts as free, so the site is Available without an
             // affordability check.
-            return cost.type != ResourceType.None && !ResourceManager.Instance.CanBeBuilt(cost)
+            return cost.type != ResourceType.none && !ResourceManager.Instance.CanBeBuilt(cost)
                 ? MarkerState.Cost : MarkerState.Available;
         }
 
@@ -194,7 +223,7 @@ namespace ScoutsMap
             // cost, flagged as unaffordable when the state is Cost.
             if (state == MarkerState.Restricted) return (title, Restriction(target, true));
             var cost = Cost(target);
-            return (title, cost.type == ResourceType.None
+            return (title, cost.type == ResourceType.none
                 ? (target is BuildingSpotWorld ? "Choose a building" : null)
                 : EncounterTargets.FormatCost(cost, state == MarkerState.Cost));
         }
@@ -211,11 +240,11 @@ namespace ScoutsMap
                     return "Requires 5 of a resource the Trading Post accepts";
                 case RaceUnlockablePlaceholder site:
                     RaceEvent requirement = SiteRequirement(site);
-                    return requirement == RaceEvent.None || RaceDataManager.Instance.HasRaceEventFlag(requirement)
+                    return requirement == RaceEvent.NONE || RaceDataManager.Instance.HasRaceEventFlag(requirement)
                         ? null : "Complete this site’s prerequisite first";
                 case BuildingWorldStartingResource resource:
                     return ResourceManager.Instance.GetStars() >= RestoreStars(resource)
-                        ? null : (describe ? EncounterTargets.FormatCost(new ResourceAmount(ResourceType.Star, RestoreStars(resource)), true) : "More stars required");
+                        ? null : (describe ? EncounterTargets.FormatCost(new ResourceAmount(ResourceType.star, RestoreStars(resource)), true) : "More stars required");
                 case BuildingWorldCamp camp:
                     // These checks run in order. The daytime check comes first, then boss day,
                     // then an active miniboss, so only the first reason that applies is shown.
@@ -261,24 +290,24 @@ namespace ScoutsMap
                 case BuildingSpotWorld plot when plot.size == BuildingSize.Resource:
                     // The price grows with every rebuild: with 3 rebuilds done, the price is 1 + 3
                     // = 4 gems.
-                    return new ResourceAmount(ResourceType.Gem, 1 + WorldManager.Instance.GetTotalAmountOfRebuilds());
+                    return new ResourceAmount(ResourceType.gem, 1 + WorldManager.Instance.GetTotalAmountOfRebuilds());
                 case RepairableBuilding repair: return repair.cost;
                 // Only placeholders with upgrade text have a cost; the rest fall through to the
                 // default.
                 case RaceUnlockablePlaceholder site when !string.IsNullOrEmpty(UpgradeText(site)): return UpgradeCost(site);
                 case BuildingWorldStartingResource resource: return RestoreCosts(resource)[0];
                 case BuildingWorldCamp camp: return new ResourceAmount(MiniBossCost(camp), 1);
-                case BuildingTrainingGrounds _: return new ResourceAmount(ResourceType.Gold, 1);
+                case BuildingTrainingGrounds _: return new ResourceAmount(ResourceType.gold, 1);
                 case BuildingWizardTower wizard: return WeatherCost(wizard);
                 // On day 4 this costs 6 + 4 = 10 food.
-                case BuildingWorldMonsterBell _: return new ResourceAmount(ResourceType.Food, 6 + DaytimeManager.Instance.CurrentDay());
+                case BuildingWorldMonsterBell _: return new ResourceAmount(ResourceType.food, 6 + DaytimeManager.Instance.CurrentDay());
                 // The first trap is free. After 2 traps are bought, the next costs 3 + 2 = 5 wood.
-                case BuildingWorldTrapper trapper when TrapsBought(trapper) > 0: return new ResourceAmount(ResourceType.Wood, 3 + TrapsBought(trapper));
+                case BuildingWorldTrapper trapper when TrapsBought(trapper) > 0: return new ResourceAmount(ResourceType.wood, 3 + TrapsBought(trapper));
                 case BuildingUnit unit: return new ResourceAmount(UnitCurrency(unit),
                     UnitManager.Instance.GetUpgradeCost(UnitId(unit), UnitCurrency(unit)));
                 // 100 gems until unlocked; free afterwards.
                 case BuildingCloudColor color: return CloudColorUnlocked(color)
-                    ? default : new ResourceAmount(ResourceType.Gem, 100);
+                    ? default : new ResourceAmount(ResourceType.gem, 100);
             }
             return default;
         }
