@@ -55,17 +55,13 @@ public sealed class StandInGame
 
         Camera = new GameObject("Main Camera", typeof(UnityEngine.Camera), typeof(GameCamera)).GetComponent<GameCamera>();
         Camera.transform.position = new Vector3(0f, 0f, -10f);
-        var canvas = new GameObject("World UI", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
-        MarkerContainer = UiChild(canvas.transform, "Markers", typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-        var stretch = (RectTransform)MarkerContainer.transform;
-        stretch.anchorMin = Vector2.zero;
-        stretch.anchorMax = Vector2.one;
-        stretch.sizeDelta = Vector2.zero;
+        MarkerContainer = NewWorldCanvas("World UI");
+        Transform canvas = MarkerContainer.transform.parent;
         new GameObject("EventSystem", typeof(EventSystem));
-        CalendarBadge = UiChild(canvas.transform, "Calendar", typeof(VisitorCalendar.DayBadge), typeof(Image));
+        CalendarBadge = UiChild(canvas, "Calendar", typeof(VisitorCalendar.DayBadge), typeof(Image));
         CalendarBadge.anchoredPosition = new Vector2(880f, 470f);
         CalendarBadge.sizeDelta = new Vector2(80f, 80f);
-        var tooltipText = UiChild(canvas.transform, "Tooltip", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+        var tooltipText = UiChild(canvas, "Tooltip", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
         tooltipText.font = new TMP_FontAsset();
 
         var actions = new GameObject("Input", typeof(PlayerInput)).GetComponent<PlayerInput>();
@@ -137,6 +133,19 @@ public sealed class StandInGame
     /// Sets a game object's private field, as the game's prefab would.
     /// </summary>
     public static void Set(object target, string field, object value) => AccessTools.Field(target.GetType(), field).SetValue(target, value);
+
+    /// <summary>
+    /// A world UI canvas with a raycaster and the game's marker container across it.
+    /// </summary>
+    public static CanvasGroup NewWorldCanvas(string name)
+    {
+        var canvas = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
+        RectTransform container = UiChild(canvas.transform, "Markers", typeof(CanvasGroup));
+        container.anchorMin = Vector2.zero;
+        container.anchorMax = Vector2.one;
+        container.sizeDelta = Vector2.zero;
+        return container.GetComponent<CanvasGroup>();
+    }
 
     public static RectTransform UiChild(Transform parent, string name, params System.Type[] types)
     {
