@@ -58,7 +58,7 @@ public sealed class StandInGame
         MarkerContainer = NewWorldCanvas("World UI");
         Transform canvas = MarkerContainer.transform.parent;
         new GameObject("EventSystem", typeof(EventSystem));
-        CalendarBadge = UiChild(canvas, "Calendar", typeof(VisitorCalendar.DayBadge), typeof(Image));
+        CalendarBadge = UiChild(canvas, "Calendar", typeof(VisitorCalendar.DayBadge));
         CalendarBadge.anchoredPosition = new Vector2(880f, 470f);
         CalendarBadge.sizeDelta = new Vector2(80f, 80f);
         var tooltipText = UiChild(canvas, "Tooltip", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
@@ -83,6 +83,7 @@ public sealed class StandInGame
         ResourceManager.Instance = new ResourceManager();
         ResourceManager.Instance.stock[ResourceType.wood] = 10;
         ResourceManager.Instance.stock[ResourceType.food] = 20;
+        AddressablesManager.Instance = new AddressablesManager();
         UnitManager.Instance = new UnitManager();
         UnitManager.Instance.units.Add(new UnitBase { identifier = "archer", title = "Archer" });
         WorldManager.Instance = new WorldManager();
@@ -227,6 +228,11 @@ public sealed class StandInGame
     {
         if (Plugin != null)
             Object.Destroy(Plugin.gameObject);
+        Clear();
+    }
+
+    public static void Clear()
+    {
         foreach (Transform item in Object.FindObjectsOfType<Transform>(true).Where(item => item.parent == null))
             Object.Destroy(item.gameObject);
         Chainloader.PluginInfos.Clear();

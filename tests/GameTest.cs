@@ -41,7 +41,10 @@ public abstract class GameTest : IDisposable
 
     public void Dispose()
     {
-        game?.Close();
+        if (game != null)
+            game.Close();
+        else
+            StandInGame.Clear();
         Console.SetOut(console);
         Application.version = "0.8.071";
         Directory.Delete(Folder, true);
