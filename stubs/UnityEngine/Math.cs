@@ -39,7 +39,6 @@ public struct Vector3
     public static Vector3 one => new(1f, 1f, 1f);
     public static Vector3 right => new(1f, 0f, 0f);
     public static Vector3 up => new(0f, 1f, 0f);
-    public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
@@ -139,7 +138,6 @@ public struct Bounds
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size / 2f; }
-    public Vector3 size => extents * 2f;
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
     public void Encapsulate(Vector3 point)

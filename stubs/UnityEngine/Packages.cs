@@ -72,7 +72,6 @@ namespace UnityEngine.Localization
     public class LocalizedString
     {
         private readonly string entry;
-        public LocalizedString() { }
         public LocalizedString(string entry) { this.entry = entry; }
         public bool IsEmpty => string.IsNullOrEmpty(entry);
         public string GetLocalizedString(params object[] arguments) =>
@@ -87,13 +86,7 @@ namespace UnityEngine.Tilemaps
     public sealed class Tilemap : Component
     {
         private readonly Dictionary<Vector3Int, TileBase> tiles = new();
-        public void SetTile(Vector3Int position, TileBase tile)
-        {
-            if (tile == null)
-                tiles.Remove(position);
-            else
-                tiles[position] = tile;
-        }
+        public void SetTile(Vector3Int position, TileBase tile) => tiles[position] = tile;
         public bool HasTile(Vector3Int position) => tiles.ContainsKey(position);
         public Vector3Int WorldToCell(Vector3 world)
         {

@@ -73,14 +73,7 @@ public enum SpriteDrawMode { Simple, Sliced, Tiled }
 public sealed class Texture2D : Object
 {
     private Color32[] pixels;
-    public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-    {
-        this.width = width;
-        this.height = height;
-        pixels = new Color32[width * height];
-    }
-    public int width { get; }
-    public int height { get; }
+    public Texture2D(int width, int height, TextureFormat format, bool mipChain) { pixels = new Color32[width * height]; }
     public FilterMode filterMode { get; set; }
     public TextureWrapMode wrapMode { get; set; }
     public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
