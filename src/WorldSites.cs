@@ -165,7 +165,7 @@ namespace ScoutsMap
             }
             if (Restriction(target) != null) return MarkerState.Restricted;
             var cost = Cost(target);
-            // A cost of type None counts as free, so the site is Available without an
+            // A cost of type none counts as free, so the site is Available without an
             // affordability check.
             return cost.type != ResourceType.none && !ResourceManager.Instance.CanBeBuilt(cost)
                 ? MarkerState.Cost : MarkerState.Available;
