@@ -150,13 +150,8 @@ public class Component : Object
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 
-    public T GetComponentInParent<T>()
-    {
-        for (Transform item = transform; item != null; item = item.parent)
-            if (item.TryGetComponent(out T found))
-                return found;
-        return default;
-    }
+    public T GetComponentInParent<T>() =>
+        transform.SelfAndParents().Select(item => item.GetComponent<T>()).FirstOrDefault(found => found != null);
 
     public T[] GetComponentsInChildren<T>(bool includeInactive)
     {

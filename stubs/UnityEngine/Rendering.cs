@@ -3,6 +3,8 @@
  * (UnityEngine). Nothing is drawn: each answers from the state the host sets and from the
  * transforms it hangs on.
  */
+using System.Linq;
+
 namespace UnityEngine;
 
 public static class Screen
@@ -163,17 +165,7 @@ public sealed class Canvas : Behaviour
 {
     public RenderMode renderMode { get; set; }
     public Camera worldCamera { get; set; }
-    public Canvas rootCanvas
-    {
-        get
-        {
-            Canvas root = this;
-            for (Transform item = transform.parent; item != null; item = item.parent)
-                if (item.TryGetComponent(out Canvas canvas))
-                    root = canvas;
-            return root;
-        }
-    }
+    public Canvas rootCanvas => transform.SelfAndParents().Select(item => item.GetComponent<Canvas>()).Last(canvas => canvas != null);
     /// <summary>
     /// The camera that screen points go through: none for an overlay canvas.
     /// </summary>

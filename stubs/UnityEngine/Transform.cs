@@ -47,6 +47,15 @@ public class Transform : Component
 
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
+    /// <summary>
+    /// This transform, then each parent up to the root.
+    /// </summary>
+    internal IEnumerable<Transform> SelfAndParents()
+    {
+        for (Transform item = this; item != null; item = item.parent)
+            yield return item;
+    }
+
     public Transform Find(string childName) => children.FirstOrDefault(child => child.name == childName);
 
     public Vector3 TransformVector(Vector3 vector)

@@ -50,7 +50,8 @@ namespace UnityEngine.UI
             // Later objects in the hierarchy draw on top, so they come first.
             return gameObject.Tree().Reverse().Where(item => item.activeInHierarchy && item.TryGetComponent(out Graphic graphic) &&
                 graphic.enabled && graphic.raycastTarget && Contains(graphic.rectTransform, screen, camera, corners) &&
-                item.transform.GetComponentsInParentsOf<ICanvasRaycastFilter>().All(filter => filter.IsRaycastLocationValid(screen, camera)));
+                item.transform.SelfAndParents().SelectMany(parent => parent.gameObject.Components.OfType<ICanvasRaycastFilter>())
+                    .All(filter => filter.IsRaycastLocationValid(screen, camera)));
         }
 
         private static bool Contains(RectTransform rect, Vector2 screen, Camera camera, Vector3[] corners)
@@ -59,16 +60,6 @@ namespace UnityEngine.UI
             Vector2 low = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
             Vector2 high = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
             return screen.x >= low.x && screen.x <= high.x && screen.y >= low.y && screen.y <= high.y;
-        }
-    }
-
-    internal static class Hierarchy
-    {
-        internal static IEnumerable<T> GetComponentsInParentsOf<T>(this Transform transform)
-        {
-            for (Transform item = transform; item != null; item = item.parent)
-                foreach (T found in item.gameObject.Components.OfType<T>())
-                    yield return found;
         }
     }
 }
@@ -155,7 +146,9 @@ namespace UnityEngine.EventSystems
         /// </summary>
         private static void Send<T>(GameObject target, System.Action<T> send)
         {
-            for (Transform item = target != null ? target.transform : null; item != null; item = item.parent)
+            if (target == null)
+                return;
+            foreach (Transform item in target.transform.SelfAndParents())
             {
                 T[] handlers = item.gameObject.Components.OfType<T>().ToArray();
                 foreach (T handler in handlers)
