@@ -222,15 +222,8 @@ public sealed class StandInGame
     }
 
     /// <summary>
-    /// Unloads the plug-in, then takes the whole scene down.
+    /// Takes the whole scene down, the plug-in's own object with it, so the plug-in unloads.
     /// </summary>
-    public void Close()
-    {
-        if (Plugin != null)
-            Object.Destroy(Plugin.gameObject);
-        Clear();
-    }
-
     public static void Clear()
     {
         foreach (Transform item in Object.FindObjectsOfType<Transform>(true).Where(item => item.parent == null))

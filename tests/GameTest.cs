@@ -29,7 +29,7 @@ public abstract class GameTest : IDisposable
     /// </summary>
     protected StandInGame Start(string config = null)
     {
-        game?.Close();
+        StandInGame.Clear();
         if (config != null)
             File.WriteAllText(ConfigPath, config);
         game = new StandInGame(Folder);
@@ -41,10 +41,7 @@ public abstract class GameTest : IDisposable
 
     public void Dispose()
     {
-        if (game != null)
-            game.Close();
-        else
-            StandInGame.Clear();
+        StandInGame.Clear();
         Console.SetOut(console);
         Application.version = "0.8.071";
         Directory.Delete(Folder, true);

@@ -45,18 +45,11 @@ public sealed class JobTests : GameTest
         string blocked = Path.Combine(Folder, "blocked");
         File.WriteAllText(blocked, "");
         var game = new StandInGame(blocked);
-        try
-        {
-            game.Frames(2);
-            Assert.Contains("Scout's Map could not start: ", Log.ToString());
-            Assert.False(game.Plugin.enabled);
-            Assert.False(Patched(typeof(GameInputManager), "GameClick"));
-            Assert.Empty(game.Badges);
-        }
-        finally
-        {
-            game.Close();
-        }
+        game.Frames(2);
+        Assert.Contains("Scout's Map could not start: ", Log.ToString());
+        Assert.False(game.Plugin.enabled);
+        Assert.False(Patched(typeof(GameInputManager), "GameClick"));
+        Assert.Empty(game.Badges);
     }
 
     [Fact]

@@ -48,11 +48,16 @@ public sealed class Camera : Behaviour
     public int cullingMask { get; set; } = -1;
     public Rect pixelRect { get => pixels ?? new Rect(0f, 0f, Screen.width, Screen.height); set => pixels = value; }
 
+    /// <summary>
+    /// Half the view's width and height in world units.
+    /// </summary>
+    private (float, float) HalfSize => (orthographicSize * pixelRect.width / pixelRect.height, orthographicSize);
+
     public Vector3 WorldToScreenPoint(Vector3 world)
     {
         Vector3 local = world - transform.position;
         Rect view = pixelRect;
-        float halfHeight = orthographicSize, halfWidth = halfHeight * view.width / view.height;
+        (float halfWidth, float halfHeight) = HalfSize;
         return new Vector3(view.x + (local.x / halfWidth + 1f) * view.width / 2f,
             view.y + (local.y / halfHeight + 1f) * view.height / 2f, local.z);
     }
@@ -60,7 +65,7 @@ public sealed class Camera : Behaviour
     internal Vector3 ScreenToWorldPoint(Vector3 screen)
     {
         Rect view = pixelRect;
-        float halfHeight = orthographicSize, halfWidth = halfHeight * view.width / view.height;
+        (float halfWidth, float halfHeight) = HalfSize;
         return transform.position + new Vector3((2f * (screen.x - view.x) / view.width - 1f) * halfWidth,
             (2f * (screen.y - view.y) / view.height - 1f) * halfHeight, screen.z);
     }
