@@ -5,6 +5,9 @@ using UnityEngine;
 
 namespace ScoutsMap;
 
+/// <summary>
+/// Values count from zero in listed order; reordering shifts every later value.
+/// </summary>
 internal enum MarkerIcon
 {
     Treasure,

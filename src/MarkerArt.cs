@@ -123,6 +123,12 @@ internal sealed class MarkerArt : System.IDisposable
 		Add(MarkerIcon.Restore, new Color32(219, 172, 101, 255), new Color32(137, 86, 52, 255), [
 			"..ooooo...", ".o##+++oo.", "o##++++++o", ".oo+++++oo", "...o++oo..", "...o+-o...", "..o+-o....", ".o+-o.....", "o++o......", ".oo......."
 		]);
+		Add(MarkerIcon.TradingPost, new Color32(232, 178, 98, 255), new Color32(143, 89, 56, 255), [
+			"..oooooo..", ".o#+#+#+o.", "o#+#+#+#+o", "oooooooooo", ".o-o..o-o.", ".o-o..o-o.", "oooooooooo", "o#++++++-o", "o++----+-o", "oooooooooo"
+		]);
+		Add(MarkerIcon.Site, new Color32(132, 196, 224, 255), new Color32(62, 104, 150, 255), [
+			"...oooooo.", "..o#+++#o.", "..o++++-+o", "..o+---oo.", "..ooooo...", "..o.......", "..o.......", ".ooo......", "o+#-o.....", "ooooo....."
+		]);
 	}
 	/// <summary>
 	/// Any icon not listed here falls through to the Loot frame.

@@ -282,7 +282,9 @@ namespace ScoutsMap
             if (target == null) return;
             // Dictionary.Add throws on a duplicate id, so every caller checks discovered first.
             discovered.Add(target.InstanceId, target);
-            markers.Add(target);
+            // Apple, Rare and Salvage event markers stay last, so sites tracked later go ahead of them.
+            int lowPriority = markers.FindIndex(marker => marker.Kind == MarkerIcon.Apple || marker.Kind == MarkerIcon.Rare || marker.Kind == MarkerIcon.Salvage);
+            markers.Insert(lowPriority < 0 ? markers.Count : lowPriority, target);
         }
 
         private void DrawMarker(MarkerTarget marker, MarkerBounds frame, Camera camera, float scale)

@@ -362,7 +362,10 @@ namespace ScoutsMap
       if (target == null)
         return;
       discovered.Add(target.InstanceId, target);
-      markers.Add(target);
+      // Apple, Rare and Salvage event markers stay last, so sites tracked later go ahead of them.
+      int lowPriority = markers.FindIndex(marker => marker.Kind == MarkerIcon.Apple ||
+        marker.Kind == MarkerIcon.Rare || marker.Kind == MarkerIcon.Salvage);
+      markers.Insert(lowPriority < 0 ? markers.Count : lowPriority, target);
     }
 
     /// <summary>

@@ -88,8 +88,13 @@ public sealed class JobTests : GameTest
     [Fact]
     public void J4_EdgeArrowPinnedToTheFrameTurnsToItsTarget()
     {
-        StandInGame game = Game;
+        var game = new StandInGame(Folder);
+        // The game marks the post itself, and its renderer has no sprite: the art's own symbol shows.
+        game.TradingPost.GetComponent<SpriteRenderer>().sprite = null;
+        StandInGame.UiChild(game.MarkerContainer.transform, "Post marker", typeof(UIMarker)).GetComponent<UIMarker>().Init(game.TradingPost.gameObject, null);
+        game.Frames(2);
         MarkerBadge post = game.BadgeOf(game.TradingPost);
+        Assert.NotNull(post.transform.Find("Encounter").GetComponent<Image>().sprite);
         Assert.True(post.IsEdge);
         Assert.True(ScreenOf(post).x > Screen.width - 40f);
         Assert.InRange(post.transform.Find("Bearing").localRotation.zAngle, -10f, 10f);
