@@ -362,11 +362,16 @@ namespace ScoutsMap
       if (target == null)
         return;
       discovered.Add(target.InstanceId, target);
-      // Apple, Rare and Salvage event markers stay last, so sites tracked later go ahead of them.
-      int lowPriority = markers.FindIndex(marker => marker.Kind == MarkerIcon.Apple ||
-        marker.Kind == MarkerIcon.Rare || marker.Kind == MarkerIcon.Salvage);
+      // Low-priority event markers stay last, so sites tracked later go ahead of them.
+      int lowPriority = markers.FindIndex(ClaimsSpaceLast);
       markers.Insert(lowPriority < 0 ? markers.Count : lowPriority, target);
     }
+
+    /// <summary>
+    /// Apple, Rare and Salvage markers lose overlap conflicts to every other kind.
+    /// </summary>
+    private static bool ClaimsSpaceLast(MarkerTarget target) =>
+      target.Kind == MarkerIcon.Apple || target.Kind == MarkerIcon.Rare || target.Kind == MarkerIcon.Salvage;
 
     /// <summary>
     /// A marker passes group, state, depth and placement filters in turn; each rejection hides the
@@ -674,8 +679,7 @@ namespace ScoutsMap
         {
           target.AttachNativeMarker(__instance, ___image);
           instance.discovered.Add(target.InstanceId, target);
-          if (target.Kind == MarkerIcon.Apple || target.Kind == MarkerIcon.Rare ||
-            target.Kind == MarkerIcon.Salvage)
+          if (ClaimsSpaceLast(target))
             instance.markers.Add(target);
           else
             instance.markers.Insert(0, target);
