@@ -81,10 +81,10 @@ namespace ScoutsMap
     /// </summary>
     private readonly Dictionary<Sprite, Bounds> spriteMeshBounds = new Dictionary<Sprite, Bounds>();
     /// <summary>
-    /// The visual slot holds the projection of the marker's Position, not of its visual top.
+    /// The screen slot holds the projection of the marker's Position, not of its visual top.
     /// </summary>
-    private readonly List<(MarkerTarget marker, MarkerState state, Vector3 visual)> edgeMarkers =
-      new List<(MarkerTarget marker, MarkerState state, Vector3 visual)>();
+    private readonly List<(MarkerTarget marker, MarkerState state, Vector3 screen)> edgeMarkers =
+      new List<(MarkerTarget marker, MarkerState state, Vector3 screen)>();
     /// <summary>
     /// Reused buffer for GetWorldCorners, so no array is allocated per frame.
     /// </summary>
@@ -212,21 +212,20 @@ namespace ScoutsMap
       }
       if (!root.gameObject.activeSelf)
         root.gameObject.SetActive(true);
-      GameCamera worldCamera = GameCamera.Instance;
-      Camera camera = worldCamera.GetCamera();
+      Camera camera = GameCamera.Instance.GetCamera();
       if (camera == null)
         return;
       MarkerBounds frame = GetFrame();
       // The map can be scaled and the camera measured away from the scene center.
       Vector2 frameCenter = RectTransformUtility.WorldToScreenPoint(uiCamera, root.position);
       // uiSize is screen pixels per canvas unit; for example, a canvas at scale 2 gives 2, and
-      // with a BadgeScale of 1.5 sizeMultiplier becomes 3.
+      // with a BadgeScale of 1.5 the badge's screen scale, badgeScale, becomes 3.
       float uiSize = (RectTransformUtility.WorldToScreenPoint(uiCamera, root.TransformPoint(Vector3.right)) - frameCenter).magnitude;
       // A zero or negative size means the canvas is collapsed, so nothing can be placed.
       if (uiSize <= 0f)
         return;
-      float badgeScale = display.BadgeScale;
-      float sizeMultiplier = uiSize * badgeScale;
+      float sizeMultiplier = display.BadgeScale;
+      float badgeScale = uiSize * sizeMultiplier;
       nativeIndicators.Project(camera);
       reservedAreas.Clear();
       reservedAreas.AddRange(nativeIndicators.ScreenBounds);
@@ -248,12 +247,12 @@ namespace ScoutsMap
           i--;
         }
         else
-          DrawMarker(marker, frame, camera, sizeMultiplier, badgeScale, detailsHeld);
+          DrawMarker(marker, frame, camera, badgeScale, sizeMultiplier, detailsHeld);
       }
       // Edge arrows run after all regular badges so they take only the space left over; the
       // tooltip comes last.
-      DrawEdgeMarkers(frame, sizeMultiplier, badgeScale);
-      DrawTooltip(frame, uiSize, sizeMultiplier);
+      DrawEdgeMarkers(frame, badgeScale, sizeMultiplier);
+      DrawTooltip(frame, uiSize, badgeScale);
     }
 
     /// <summary>
@@ -451,16 +450,13 @@ namespace ScoutsMap
           // Priority combines Available state and squared distance from the screen center; ties
           // fall back to instance id so the order does not flicker between frames.
           int order = MarkerLayout.CompareEdgePriority(
-            left.state == MarkerState.Available, ((Vector2)left.visual - center).sqrMagnitude,
-            right.state == MarkerState.Available, ((Vector2)right.visual - center).sqrMagnitude);
+            left.state == MarkerState.Available, ((Vector2)left.screen - center).sqrMagnitude,
+            right.state == MarkerState.Available, ((Vector2)right.screen - center).sqrMagnitude);
           return order == 0 ? left.marker.InstanceId.CompareTo(right.marker.InstanceId) : order;
         });
       int shown = 0;
-      foreach (var edge in edgeMarkers)
+      foreach ((MarkerTarget marker, MarkerState state, Vector3 screen) in edgeMarkers)
       {
-        MarkerTarget marker = edge.marker;
-        MarkerState state = edge.state;
-        Vector3 screen = edge.visual;
         if (limit > 0 && shown >= limit)
         {
           HideMarker(marker, false);
@@ -635,9 +631,9 @@ namespace ScoutsMap
 
     internal bool ReservedAreaAt(Vector2 screen)
     {
-      GameCamera game = GameCamera.Instance;
+      GameCamera gameCamera = GameCamera.Instance;
       // With no game camera, a null camera is passed to the native indicator check.
-      return calendarShortcut.Contains(screen) || nativeIndicators.Contains(game != null ? game.GetCamera() : null, screen);
+      return calendarShortcut.Contains(screen) || nativeIndicators.Contains(gameCamera != null ? gameCamera.GetCamera() : null, screen);
     }
 
     /// <summary>
