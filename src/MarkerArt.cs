@@ -15,7 +15,7 @@ internal sealed class MarkerArt : System.IDisposable
 	/// One slot per FrameType, indexed by its int value: outlined plate, inner rim ring, outer edge
 	/// ring, accent colour. The enum's order and count define the slots.
 	/// </summary>
-	private readonly (Sprite, Sprite, Sprite, Color32)[] frames = new (Sprite, Sprite, Sprite, Color32)[System.Enum.GetValues(typeof(FrameType)).Length];
+	private readonly (Sprite Plate, Sprite Rim, Sprite Edge, Color32 Accent)[] frames = new (Sprite, Sprite, Sprite, Color32)[System.Enum.GetValues(typeof(FrameType)).Length];
 	/// <summary>
 	/// The second index picks the palette: 0 is the icon's own colours, 1 is a fixed grey set
 	/// shared by every icon.
@@ -133,7 +133,7 @@ internal sealed class MarkerArt : System.IDisposable
 	/// <summary>
 	/// Any icon not listed here falls through to the Loot frame.
 	/// </summary>
-	internal (Sprite, Sprite, Sprite, Color32) Frame(MarkerIcon icon) => icon switch {
+	internal (Sprite Plate, Sprite Rim, Sprite Edge, Color32 Accent) Frame(MarkerIcon icon) => icon switch {
 		MarkerIcon.Road or MarkerIcon.City or MarkerIcon.Water => frames[(int)FrameType.Route],
 		MarkerIcon.Shop => frames[(int)FrameType.Shop],
 		MarkerIcon.Quest or MarkerIcon.Pirate or MarkerIcon.Wonder or MarkerIcon.Witch or MarkerIcon.Hospital or MarkerIcon.Trade or MarkerIcon.Restore
@@ -170,26 +170,26 @@ internal sealed class MarkerArt : System.IDisposable
 		var middle = Inset(fill, 32);
 		var inner = Inset(middle, 32);
 		var innerMiddle = Inset(inner, 32);
-		var withOutline = new string[32]; var plate = new string[32]; var outline = new string[32];
+		var plate = new string[32]; var rim = new string[32]; var edge = new string[32];
 		for(var y = 0; y < 32; y++)
 		{
-			var a = new char[32]; var b = new char[32]; var c = new char[32];
+			var plateRow = new char[32]; var rimRow = new char[32]; var edgeRow = new char[32];
 			for(var x = 0; x < 32; x++)
 			{
 				// The body is surrounded by a two-pixel dark outline: the ring between fill and
 				// inner.
-				a[x] = inner[y, x] ? 'b' : fill[y, x] ? 'o' : '.';
+				plateRow[x] = inner[y, x] ? 'b' : fill[y, x] ? 'o' : '.';
 				// A one-pixel ring just inside the outline. It is drawn white so the Image colour
 				// can tint it.
-				b[x] = inner[y, x] && !innerMiddle[y, x] ? 'o' : '.';
+				rimRow[x] = inner[y, x] && !innerMiddle[y, x] ? 'o' : '.';
 				// The outermost one-pixel ring, also drawn white for tinting.
-				c[x] = fill[y, x] && !middle[y, x] ? 'o' : '.';
+				edgeRow[x] = fill[y, x] && !middle[y, x] ? 'o' : '.';
 			}
-			withOutline[y] = new(a); plate[y] = new(b); outline[y] = new(c);
+			plate[y] = new(plateRow); rim[y] = new(rimRow); edge[y] = new(edgeRow);
 		}
-		frames[(int)type] = (Draw(new Color32(10, 13, 18, 255), body, Color.white, Vector4.zero, withOutline),
-			Draw(Color.white, Color.clear, Color.white, Vector4.zero, plate),
-			Draw(Color.white, Color.clear, Color.white, Vector4.zero, outline), accent);
+		frames[(int)type] = (Draw(new Color32(10, 13, 18, 255), body, Color.white, Vector4.zero, plate),
+			Draw(Color.white, Color.clear, Color.white, Vector4.zero, rim),
+			Draw(Color.white, Color.clear, Color.white, Vector4.zero, edge), accent);
 	}
 
 	/// <summary>

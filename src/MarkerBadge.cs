@@ -35,7 +35,7 @@ internal sealed class MarkerBadge : MonoBehaviour, IPointerDownHandler, IPointer
 		go.SetActive(false);
 		var plate = go.GetComponent<Image>();
 		var frame = art.Frame(target.Icon);
-		plate.sprite = frame.Item1;
+		plate.sprite = frame.Plate;
 		go.transform.SetParent(parent, false);
 		var badge = go.AddComponent<MarkerBadge>();
 		badge.plate = plate;
@@ -43,12 +43,12 @@ internal sealed class MarkerBadge : MonoBehaviour, IPointerDownHandler, IPointer
 		badge.Rect.sizeDelta = Vector2.one * 32f;
 		// The rim takes the accent or a grey tint in RefreshOutline. The outer edge lights only on
 		// hover or press.
-		badge.rim = Child(plate.transform, "State outline", frame.Item2, 32f);
-		badge.interactionEdge = Child(plate.transform, "Interaction edge", frame.Item3, 32f);
+		badge.rim = Child(plate.transform, "State outline", frame.Rim, 32f);
+		badge.interactionEdge = Child(plate.transform, "Interaction edge", frame.Edge, 32f);
 		badge.interactionEdge.enabled = false;
 		badge.entitySprite = target.EntitySprite;
 		badge.symbol = Child(plate.transform, "Encounter", badge.entitySprite ?? art.Symbol(target.Icon, true), 19f);
-		badge.accent = frame.Item4;
+		badge.accent = frame.Accent;
 		badge.arrow = Child(plate.transform, "Bearing", art.Arrow, 8f);
 		badge.padlock = Child(plate.transform, "Unavailable", art.Lock, 9f);
 		// Sits in the lower-right corner of the 32-pixel plate.
