@@ -300,7 +300,7 @@ public sealed class IndicatorAndArtRules : GameTest
         using var art = new MarkerArt();
         Assert.Equal(art.Frame(MarkerIcon.Road), art.Frame(MarkerIcon.Water));
         Assert.Equal(art.Frame(MarkerIcon.Apple), art.Frame(MarkerIcon.Treasure));
-        Assert.True(art.Frame(MarkerIcon.Road).Item1 != art.Frame(MarkerIcon.Shop).Item1);
+        Assert.True(art.Frame(MarkerIcon.Road).Plate != art.Frame(MarkerIcon.Shop).Plate);
         Color32[] colour = art.Symbol(MarkerIcon.Treasure, true).texture.GetPixels32();
         Color32[] grey = art.Symbol(MarkerIcon.Treasure, false).texture.GetPixels32();
         Assert.Contains(colour, pixel => pixel.r == 217 && pixel.g == 147 && pixel.b == 58);
