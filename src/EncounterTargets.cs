@@ -301,7 +301,7 @@ internal static class EncounterTargets
     /// prefixed with "Requires" when the state is Cost. Everything else gets a type-specific status
     /// or a null detail.
     /// </summary>
-    internal static (string Name, string Detail) Describe(ClickableSprite target, MarkerState state)
+    internal static (string Title, string Detail) Describe(ClickableSprite target, MarkerState state)
     {
         string name = target switch
         {
@@ -414,8 +414,8 @@ internal static class EncounterTargets
             // is 0, but the type is still items, so the cost check still runs.
             case WorldItem item:
                 return new ResourceAmount(ResourceType.items, GetItem(item)?.GetCost() ?? 0);
-            case WorldRelic item:
-                return new ResourceAmount(ResourceType.items, GetRelic(RelicOffer(item))?.GetCost() ?? 0);
+            case WorldRelic relic:
+                return new ResourceAmount(ResourceType.items, GetRelic(RelicOffer(relic))?.GetCost() ?? 0);
             case WorldUnit recruit:
                 return new ResourceAmount(ResourceType.gold, RecruitPrice(recruit));
             case BuildingHospital hospital:

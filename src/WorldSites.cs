@@ -114,7 +114,7 @@ namespace ScoutsMap
             // found. Only the overlay bound to this post is returned; null if none is bound to it.
             foreach (var overlay in post.GetComponentsInChildren<UIBuildingWorldOverlay>(true))
             {
-                if (OverlayTarget(overlay) == (BuildingWorld)post) return overlay;
+                if (OverlayTarget(overlay) == post) return overlay;
             }
             return null;
         }
@@ -191,7 +191,7 @@ namespace ScoutsMap
             return exists ? MarkerState.Restricted : MarkerState.Hidden;
         }
 
-        internal static (string, string) Describe(ClickableSprite target, MarkerState state)
+        internal static (string Title, string Detail) Describe(ClickableSprite target, MarkerState state)
         {
             string title;
             switch (target)

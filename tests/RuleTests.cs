@@ -230,13 +230,13 @@ public sealed class TargetRules : GameTest
         (MonsterSpawner.Instance, CombatManager.Instance) = (new MonsterSpawner(), new CombatManager { miniBoss = true });
         DaytimeManager time = DaytimeManager.Instance;
         (time.loading, time.bossDay) = (true, true);
-        var details = new List<string> { WorldSites.Describe(camp, WorldSites.Read(camp, camp)).Item2 };
+        var details = new List<string> { WorldSites.Describe(camp, WorldSites.Read(camp, camp)).Detail };
         time.loading = false;
-        details.Add(WorldSites.Describe(camp, WorldSites.Read(camp, camp)).Item2);
+        details.Add(WorldSites.Describe(camp, WorldSites.Read(camp, camp)).Detail);
         time.bossDay = false;
-        details.Add(WorldSites.Describe(camp, WorldSites.Read(camp, camp)).Item2);
+        details.Add(WorldSites.Describe(camp, WorldSites.Read(camp, camp)).Detail);
         CombatManager.Instance.miniBoss = false;
-        details.Add(WorldSites.Describe(camp, WorldSites.Read(camp, camp)).Item2);
+        details.Add(WorldSites.Describe(camp, WorldSites.Read(camp, camp)).Detail);
         Assert.Equal(new[] { "Only by day", "Unavailable on boss days", "Another miniboss is already active", "1 food" }, details);
         camp.repairedOnDay = 2;
         Assert.Equal(MarkerState.Hidden, WorldSites.Read(camp, camp));
