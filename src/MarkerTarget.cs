@@ -120,7 +120,7 @@ internal sealed class MarkerTarget
         Clickable = clickable;
         // Trading posts take input and colliders from their overlay, while Clickable still
         // supplies identity and position.
-        interaction = clickable is BuildingTradingPost ? WorldSites.TradingOverlay((BuildingTradingPost)clickable) : clickable;
+        interaction = clickable is BuildingTradingPost post ? WorldSites.TradingOverlay(post) : clickable;
         InstanceId = clickable.GetInstanceID();
         Kind = kind;
         NeedsNativeMarker = needsNativeMarker;
@@ -250,23 +250,23 @@ internal sealed class MarkerTarget
 
     internal (string Title, string Detail) GetTooltip(MarkerState state)
     {
-        string icon;
+        string title;
         switch (Kind)
         {
             case MarkerIcon.Treasure:
-                icon = "Treasure chest";
+                title = "Treasure chest";
                 break;
             case MarkerIcon.Hermit:
-                icon = "Hermit";
+                title = "Hermit";
                 break;
             case MarkerIcon.Reward:
-                icon = "World reward";
+                title = "World reward";
                 break;
             case MarkerIcon.Road:
-                icon = road.city ? "City expansion" : road.pier != null ? "Water access" : "Road expansion";
+                title = road.city ? "City expansion" : road.pier != null ? "Water access" : "Road expansion";
                 break;
             case MarkerIcon.Shop:
-                icon = Clickable switch
+                title = Clickable switch
                 {
                     BuildingShop shop => Localize(ShopTitle(shop), "Shop"),
                     BuildingObjectShop shop => Localize(ObjectShopTitle(shop), "Shop"),
@@ -297,7 +297,7 @@ internal sealed class MarkerTarget
                 Localize(GuildFull(guild), "No room to recruit another unit"),
             _ => null
         };
-        return (icon, detail);
+        return (title, detail);
     }
 
     /// <summary>
