@@ -17,7 +17,7 @@ namespace ScoutsMap
     {
         private Type shortcutType;
         private UnityEngine.Object[] shortcuts = Array.Empty<UnityEngine.Object>();
-        private readonly global::UnityEngine.Vector3[] corners = new global::UnityEngine.Vector3[4];
+        private readonly Vector3[] corners = new Vector3[4];
 
         internal void Refresh()
         {
@@ -38,13 +38,13 @@ namespace ScoutsMap
             {
                 // The array is a snapshot, so badges destroyed later stay in it until the next
                 // Refresh; TryGetBounds's null check skips them.
-                shortcuts = global::UnityEngine.Object.FindObjectsOfType(shortcutType);
+                shortcuts = UnityEngine.Object.FindObjectsOfType(shortcutType);
             }
         }
 
         internal void AddTo(List<MarkerBounds> reserved)
         {
-            foreach (global::UnityEngine.Object item in shortcuts)
+            foreach (UnityEngine.Object item in shortcuts)
             {
                 if (TryGetBounds(item as MonoBehaviour, out MarkerBounds bounds))
                 {
@@ -53,10 +53,10 @@ namespace ScoutsMap
             }
         }
 
-        internal bool Contains(global::UnityEngine.Vector2 screen)
+        internal bool Contains(Vector2 screen)
         {
             MarkerPoint point = new MarkerPoint(screen.x, screen.y);
-            foreach (global::UnityEngine.Object item in shortcuts)
+            foreach (UnityEngine.Object item in shortcuts)
             {
                 if (TryGetBounds(item as MonoBehaviour, out MarkerBounds bounds) && bounds.Contains(point))
                 {
