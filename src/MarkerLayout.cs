@@ -137,10 +137,10 @@ internal static class MarkerLayout
         for (var attempt = 0; attempt < 3; attempt++)
         {
             float dx = attempt == 2 ? -1f : attempt;
-            float corner = System.Math.Clamp(badge.X + dx * halfW, left, right);
+            float cornerX = System.Math.Clamp(badge.X + dx * halfW, left, right);
             float cornerY = System.Math.Clamp(badge.Y + dx * halfH, bottom, top);
             if (TryAt(badge.X + side, cornerY, out point) || TryAt(badge.X - side, cornerY, out point)
-                || TryAt(corner, badge.Y + vertical, out point) || TryAt(corner, badge.Y - vertical, out point))
+                || TryAt(cornerX, badge.Y + vertical, out point) || TryAt(cornerX, badge.Y - vertical, out point))
                 return true;
         }
         return false;
@@ -149,17 +149,17 @@ internal static class MarkerLayout
         {
             candidate = default;
             if (x < left || x > right || y < bottom || y > top) return false;
-            var name = new MarkerPoint(x, y);
+            var center = new MarkerPoint(x, y);
             var clearHalfWidth = halfW + 3f * scale;
             var clearHalfHeight = halfH + 3f * scale;
-            if (!ClearsReservedAreas(name, clearHalfWidth, clearHalfHeight, reserved))
+            if (!ClearsReservedAreas(center, clearHalfWidth, clearHalfHeight, reserved))
                 return false;
             // Occupied entries are badge centers, so the tooltip keeps its half size plus half a
             // badge and 4*scale away from each one.
             foreach (var occupiedPoint in occupied)
                 if (System.Math.Abs(x - occupiedPoint.X) < halfW + clearance
                     && System.Math.Abs(y - occupiedPoint.Y) < halfH + clearance) return false;
-            candidate = name;
+            candidate = center;
             return true;
         }
     }
