@@ -40,11 +40,11 @@ internal sealed class MarkerBadge : MonoBehaviour, IPointerDownHandler, IPointer
 		var badge = go.AddComponent<MarkerBadge>();
 		badge.plate = plate;
 		badge.Rect = plate.rectTransform;
-		badge.Rect.sizeDelta = Vector2.one * 32f;
+		badge.Rect.sizeDelta = Vector2.one * MarkerLayout.BadgeSize;
 		// The rim takes the accent or a grey tint in RefreshOutline. The outer edge lights only on
 		// hover or press.
-		badge.rim = Child(plate.transform, "State outline", frame.Rim, 32f);
-		badge.interactionEdge = Child(plate.transform, "Interaction edge", frame.Edge, 32f);
+		badge.rim = Child(plate.transform, "State outline", frame.Rim, MarkerLayout.BadgeSize);
+		badge.interactionEdge = Child(plate.transform, "Interaction edge", frame.Edge, MarkerLayout.BadgeSize);
 		badge.interactionEdge.enabled = false;
 		badge.entitySprite = target.EntitySprite;
 		badge.symbol = Child(plate.transform, "Encounter", badge.entitySprite ?? art.Symbol(target.Icon, true), 19f);
